@@ -7,7 +7,6 @@ using System.ServiceModel.Web;
 using System.Web;
 using MzapService.Models;
 using Un4seen.Bass.AddOn.Tags;
-using Un4seen.BassWasapi;
 using Un4seen.BassAsio;
 using System.ComponentModel;
 

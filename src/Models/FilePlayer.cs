@@ -251,6 +251,7 @@ namespace MzapService.Models
             else
             {
                 state = BASSActive.BASS_ACTIVE_STOPPED;
+                stream = 0;     // Released with preStream1.
                 foreach (PlayerZone playerZone in this.PlayerZones)
                 {
                     // Remove channel from mix
