@@ -78,6 +78,7 @@ namespace MzapService.Models
         public Track PrevTrack { get; set; }
 
         [DataMember]
+        [XmlIgnore]
         public BASSActive State
         {
             get { return getState(); }

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.Serialization;
+using System.Xml.Serialization;
 using Un4seen.Bass;
 using Un4seen.Bass.AddOn.Mix;
 using Un4seen.BassAsio;
@@ -46,6 +47,7 @@ namespace MzapService.Models
         [DataMember]
         public bool Muted { get; set; }
 
+        [XmlIgnore]
         public int Mixer { get; private set; }
 
         // The device asks for the mixer's data.
