@@ -5,6 +5,7 @@ using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.Threading;
 using MzapService.API;
+using MzapService.APIServiceDuplex;
 using Un4seen.Bass;
 
 namespace MzapService
@@ -28,7 +29,10 @@ namespace MzapService
             Bass.BASS_Init(0, 44100, BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero);
             WebServiceHost restHost = new WebServiceHost(service, new Uri(Settings.getInstance().RestAddress));
             restHost.Open();
-            return new List<ServiceHost> { restHost };
+            ServiceHost statusHost = new ServiceHost(typeof(Status), new Uri(Settings.getInstance().StatusAddress));
+            statusHost.AddServiceEndpoint(typeof(IStatus), new NetTcpBinding(SecurityMode.None), "");
+            statusHost.Open();
+            return new List<ServiceHost> { restHost, statusHost };
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.Xml.Serialization;
+using MzapService.APIServiceDuplex;
 using MzapService.Models;
 using Un4seen.BassAsio;
 using Trace = System.Diagnostics.Trace;
@@ -163,10 +164,17 @@ namespace MzapService.API
                 return null;
 
             FilePlayer player = new FilePlayer(playerName, new List<Zone>());
-            players.Add(player);
+            addPlayer(player);
             return player;
         }
 
+        // The status service tells its clients of the player's changes.
+        private void addPlayer(Player player)
+        {
+            player.TrackChanged += Status.OnTrackChangedEvent;
+            player.StateChanged += Status.OnPlayerStateChangedEvent;
+            players.Add(player);
+        }
 
         public bool RenamePlayer(string playerId, string newPlayerName)
         {
@@ -379,7 +387,7 @@ namespace MzapService.API
                     Playlist = saved.Playlist,
                     CurrentTrackId = saved.CurrentTrackId
                 };
-                players.Add(player);
+                addPlayer(player);
             }
             return true;
         }

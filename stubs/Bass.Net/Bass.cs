@@ -17,13 +17,8 @@ namespace Un4seen.Bass
     [Flags]
     public enum BASSFlag
     {
-        BASS_DEFAULT = 0,
-        BASS_SAMPLE_FLOAT = 0x100,
-        BASS_MIXER_MATRIX = 0x10000,
-        BASS_MIXER_NONSTOP = 0x20000,
-        BASS_STREAM_DECODE = 0x200000,
-        BASS_STREAM_STATUS = 0x800000,
-        BASS_UNICODE = int.MinValue
+        BASS_SAMPLE_FLOAT = 0x100, BASS_MIXER_MATRIX = 0x10000, BASS_MIXER_NONSTOP = 0x20000,
+        BASS_STREAM_DECODE = 0x200000, BASS_STREAM_STATUS = 0x800000, BASS_UNICODE = int.MinValue
     }
 
     [Flags]
@@ -33,13 +28,8 @@ namespace Un4seen.Bass
 
     public enum BASSError
     {
-        BASS_ERROR_UNKNOWN = -1,
-        BASS_OK = 0,
-        BASS_ERROR_FILEOPEN = 2,
-        BASS_ERROR_HANDLE = 5,
-        BASS_ERROR_INIT = 8,
-        BASS_ERROR_NOTAVAIL = 37,
-        BASS_ERROR_FILEFORM = 41
+        BASS_OK = 0, BASS_ERROR_FILEOPEN = 2, BASS_ERROR_HANDLE = 5, BASS_ERROR_INIT = 8,
+        BASS_ERROR_NOTAVAIL = 37, BASS_ERROR_FILEFORM = 41
     }
 
     [Flags]
@@ -53,29 +43,19 @@ namespace Un4seen.Bass
 
     public enum BASSStreamFilePosition
     {
-        BASS_FILEPOS_CURRENT = 0,
-        BASS_FILEPOS_DOWNLOAD = 1,
-        BASS_FILEPOS_END = 2,
-        BASS_FILEPOS_BUFFER = 5,
+        BASS_FILEPOS_CURRENT = 0, BASS_FILEPOS_DOWNLOAD = 1, BASS_FILEPOS_END = 2, BASS_FILEPOS_BUFFER = 5,
         BASS_FILEPOS_WMA_BUFFER = 1000
     }
 
     public enum BASSChannelType
     {
-        BASS_CTYPE_UNKNOWN = 0,
-        BASS_CTYPE_STREAM_OGG = 0x10002,
-        BASS_CTYPE_STREAM_MP3 = 0x10005,
-        BASS_CTYPE_STREAM_WMA = 0x10300,
-        BASS_CTYPE_STREAM_MIXER = 0x10800,
-        BASS_CTYPE_STREAM_SPLIT = 0x10801,
-        BASS_CTYPE_STREAM_FLAC = 0x10900,
-        BASS_CTYPE_STREAM_WAV_PCM = 0x50001
+        BASS_CTYPE_UNKNOWN = 0, BASS_CTYPE_STREAM_OGG = 0x10002, BASS_CTYPE_STREAM_MP3 = 0x10005,
+        BASS_CTYPE_STREAM_WMA = 0x10300, BASS_CTYPE_STREAM_MIXER = 0x10800, BASS_CTYPE_STREAM_SPLIT = 0x10801,
+        BASS_CTYPE_STREAM_FLAC = 0x10900, BASS_CTYPE_STREAM_WAV_PCM = 0x50001
     }
 
     public sealed class BASS_CHANNELINFO
     {
-        public int freq;
-        public int chans;
         public BASSChannelType ctype;
     }
 
@@ -225,7 +205,7 @@ namespace Un4seen.Bass
         public static BASS_CHANNELINFO BASS_ChannelGetInfo(int handle)
         {
             Channel channel = get(handle);
-            return channel == null ? null : new BASS_CHANNELINFO { freq = 44100, chans = 2, ctype = channel.ctype };
+            return channel == null ? null : new BASS_CHANNELINFO { ctype = channel.ctype };
         }
 
         // The stand-in never reaches a stream's end, so no sync ever fires.

@@ -8,7 +8,7 @@ namespace Un4seen.BassAsio
     public delegate int ASIOPROC(bool input, int channel, IntPtr buffer, int length, IntPtr user);
 
     [Flags]
-    public enum BASSASIOInit { BASS_ASIO_DEFAULT = 0, BASS_ASIO_THREAD = 1 }
+    public enum BASSASIOInit { BASS_ASIO_THREAD = 1 }
 
     public enum BASSASIOFormat { BASS_ASIO_FORMAT_FLOAT = 5 }
 
