@@ -11,12 +11,12 @@ namespace MzapService.Tests
     {
         private readonly BlockingCollection<string> events = new BlockingCollection<string>();
 
-        public void OnTrackChangedEvent(Player player)
+        void IStatusCallback.OnTrackChangedEvent(Player player)
         {
             events.Add($"track {player.Name} {player.CurrentTrack.Title}");
         }
 
-        public void OnPlayerStateChangedEvent(Player player)
+        void IStatusCallback.OnPlayerStateChangedEvent(Player player)
         {
             events.Add($"state {player.Name}");
         }
