@@ -15,6 +15,7 @@ namespace MzapService
         public string RestAddress { get; set; } = "http://localhost:8080/mzap";
         public string StatusAddress { get; set; } = "net.tcp://localhost:8081/status";
         public string PlaylistsFolder { get; set; } = "Playlists";          // beside the program, or a full path
+        public string WorkspacesFolder { get; set; } = "Workspaces";        // beside the program, or a full path
 
         public static Settings getInstance()
         {

@@ -327,12 +327,20 @@ namespace MzapService.API
             return playlists;
         }
 
+        // A workspace file is kept in the workspaces folder, whatever folder its name gives.
+        private string workspacePath(string fileName)
+        {
+            string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Settings.getInstance().WorkspacesFolder);
+            Directory.CreateDirectory(folder);
+            return Path.Combine(folder, Path.GetFileName(fileName));
+        }
+
         public bool SaveWorkspace(string fileName)
         {
             Trace.WriteLine($"{DateTime.Now} MzapAPIService::SaveWorkspace() {fileName}", PlayerLog.Debug);
             try
             {
-                using (FileStream stream = File.Create(fileName))
+                using (FileStream stream = File.Create(workspacePath(fileName)))
                 {
                     new XmlSerializer(typeof(Workspace)).Serialize(stream, new Workspace { Zones = zones, Players = players });
                 }
@@ -352,7 +360,7 @@ namespace MzapService.API
             Workspace workspace;
             try
             {
-                using (FileStream stream = File.OpenRead(fileName))
+                using (FileStream stream = File.OpenRead(workspacePath(fileName)))
                 {
                     workspace = (Workspace)new XmlSerializer(typeof(Workspace)).Deserialize(stream);
                 }

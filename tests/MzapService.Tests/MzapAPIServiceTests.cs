@@ -153,10 +153,11 @@ namespace MzapService.Tests
             Assert.True(Service.Ok("RenameZone?zoneId=0-0&newZoneName=Hall"));
             string file = Path.Combine(Service.Folder, "workspace.xml");
             Assert.True(Service.Ok($"SaveWorkspace?fileName={Uri.EscapeDataString(file)}"));
+            Assert.False(File.Exists(file));
 
             Assert.True(Service.Ok($"DeletePlayer?playerId={id}"));
             Assert.True(Service.Ok("RenameZone?zoneId=0-0&newZoneName=Other"));
-            Assert.True(Service.Ok($"LoadWorkspace?fileName={Uri.EscapeDataString(file)}"));
+            Assert.True(Service.Ok("LoadWorkspace?fileName=workspace.xml"));
             Assert.Equal("Hall", Service.Call("GetZoneById?zoneId=0-0").Field("Name"));
             XElement player = Service.Call($"GetPlayerById?playerId={id}");
             Assert.Equal("StopAfterThisTrack", player.Field("Mode"));
