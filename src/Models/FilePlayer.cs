@@ -65,11 +65,11 @@ namespace MzapService.Models
 
         private void OnReconnectTimer(Object source, ElapsedEventArgs e)
         {
-            long fileSize = Bass.BASS_StreamGetFilePosition(stream, BASSStreamFilePosition.BASS_FILEPOS_BUFFER);  // Data in the buffer.
-            long filePos = Bass.BASS_StreamGetFilePosition(stream, BASSStreamFilePosition.BASS_FILEPOS_END);   // Stream length.
-            string displayText = $" (bufpos: {filePos}bytes;  filelen: {fileSize}bytes)";
+            long buffered = Bass.BASS_StreamGetFilePosition(stream, BASSStreamFilePosition.BASS_FILEPOS_BUFFER);  // Data in the buffer.
+            long fileLen = Bass.BASS_StreamGetFilePosition(stream, BASSStreamFilePosition.BASS_FILEPOS_END);   // Stream length.
+            string displayText = $" (bufpos: {fileLen}bytes;  filelen: {buffered}bytes)";
 
-            if ((state != this.getState() && state == BASSActive.BASS_ACTIVE_PLAYING) || (fileSize < 1))
+            if ((state != this.getState() && state == BASSActive.BASS_ACTIVE_PLAYING) || (buffered < 1))
             {
                 reconnectErrors++;
                 Trace.WriteLine($"{DateTime.Now} {this.Name} FilePlayer::OnReconnectTimer() end of stream. error:{reconnectErrors}{displayText}", PlayerLog.Warning);
